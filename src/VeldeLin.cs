@@ -441,7 +441,7 @@ namespace ZenbeFen.Tracer
 			{
 				try 
 				{
-					text1 = "[NoParameters]";
+					text1 = objValues.Length==0 ? "[NoParameters]" : "";
 					for (int num1 = 0; num1 < objValues.Length; num1++) 
 					{
 						// A null value makes ToString throw, and then nothing is traced.
