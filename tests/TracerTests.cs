@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text.RegularExpressions;
 using Xunit;
 using ZenbeFen.Tracer;
 
@@ -98,8 +97,7 @@ namespace ZenbeFen.Tracer.Tests
 			tracer.Params( TRACE_MODULE.JOB, TRACE_LEVEL.ALWAYS, port );
 			tracer.Params( TRACE_MODULE.JOB, TRACE_LEVEL.ALWAYS, port, null );
 
-			Assert.EndsWith( "]  [port:COM1] [baud:9600] " + Environment.NewLine, ReadLog( tracer, strDir ) );
-			Assert.Single( File.ReadAllLines( Directory.GetFiles( strDir, "t*.log" ).Single() ) );
+			Assert.Matches( @"^[^\n]*\]  \[port:COM1\] \[baud:9600\] \r?\n$", ReadLog( tracer, strDir ) );
 		}
 
 		[Fact]
