@@ -161,8 +161,8 @@ namespace ZenbeFen.Tracer
 					MethodBase method1 = frame1.GetMethod();
 					TraceData(PROT.PTRACE , "-> " + method1.ReflectedType.Name + "::" + method1.Name);
 
-					// Parameter lines are sent only for iLevel 2 and above.
-					if(iLevel > 1)
+					// Parameter lines are sent for iLevel 1 and above.
+					if(iLevel > 0)
 					{
 						// check for parameters of a function
 						ParameterInfo[] parameters = method1.GetParameters();

@@ -321,8 +321,7 @@ namespace ZenbeFen.Tracer
 
 		public void TraceIn()
 		{
-			// Sent only when the StackTrace setting is above 0. A setting of 2 or more also lists
-			// the traced method's parameters.
+			// Sent only when the StackTrace setting is above 0, with the traced method's parameters.
 			if( _iStackTraceLevel>0 )
 				FSDebugTrace.TraceIn(_iStackTraceLevel);
 

@@ -235,7 +235,9 @@ namespace ZenbeFen.Tracer.Tests
 				{
 					"Viewer|2| [00]    [Test/",
 					"Viewer|2| [00] -> TracerTests::Outer",
+					"Viewer|2| [00] Parameter tracer:",
 					"Viewer|2| [01]   -> TracerTests::Inner",
+					"Viewer|2| [01]   Parameter tracer:",
 					"Viewer|2| [01]   <- TracerTests::Inner",
 					"Viewer|2| [00] <- TracerTests::Outer",
 					"Viewer|2| [00] -> TracerTests::Measured",
