@@ -37,10 +37,10 @@ namespace ZenbeFen.Tracer
 			// first comma.
 			if( m_Name.Length == 0 )
 			{
-				string strassemb = base.GetType().Assembly.FullName;
-				strassemb        = strassemb.Substring(0, strassemb.IndexOf(','));
+				string strAssembly = base.GetType().Assembly.FullName;
+				strAssembly        = strAssembly.Substring(0, strAssembly.IndexOf(','));
 
-				TraceName  = strassemb;
+				TraceName  = strAssembly;
 			}
 
 			// The viewer object is created only if the window exists when an instance is
@@ -109,7 +109,7 @@ namespace ZenbeFen.Tracer
 				{
 					// Example: at depth 3 the text is " [03] " plus 6 spaces of indent, then the
 					// data.
-					object[] argsa = new object[]{ m_Name,
+					object[] args = new object[]{ m_Name,
 													(int)typ,
 													" [" + m_StackDepth.ToString().PadLeft(2, '0') + "] " 
 													+ "".PadLeft(m_StackDepth * 2, ' ') 
@@ -123,7 +123,7 @@ namespace ZenbeFen.Tracer
 											BindingFlags.Instance         ,
 											null,
 											m_TracObj,
-											argsa);
+											args);
 
 					// TraceIsEnabled becomes true only after a call to the viewer has succeeded.
 					if( m_TracObj != null )
@@ -157,15 +157,15 @@ namespace ZenbeFen.Tracer
 				{
 					// Frame 2 is the caller's caller, which is the traced method when this is
 					// reached through VeldeLin.TraceIn.
-					StackFrame frame1 = new StackFrame(2);
-					MethodBase method1 = frame1.GetMethod();
-					TraceData(PROT.PTRACE , "-> " + method1.ReflectedType.Name + "::" + method1.Name);
+					StackFrame frame = new StackFrame(2);
+					MethodBase method = frame.GetMethod();
+					TraceData(PROT.PTRACE , "-> " + method.ReflectedType.Name + "::" + method.Name);
 
 					// Parameter lines are sent for iLevel 1 and above.
 					if(iLevel > 0)
 					{
 						// check for parameters of a function
-						ParameterInfo[] parameters = method1.GetParameters();
+						ParameterInfo[] parameters = method.GetParameters();
 
 						foreach(ParameterInfo param in parameters)
 						{
@@ -197,16 +197,16 @@ namespace ZenbeFen.Tracer
 			{
 				try
 				{
-					StackFrame frame1 = new StackFrame(2);
+					StackFrame frame = new StackFrame(2);
 
 					m_StackDepth--;
 					// Clamped so that an extra TraceOut cannot make the depth negative.
 					if( m_StackDepth < 0 )
 						 m_StackDepth = 0 ;
 
-					MethodBase method1 = frame1.GetMethod();
+					MethodBase method = frame.GetMethod();
 
-					TraceData(PROT.PTRACE , "<- " + method1.ReflectedType.Name + "::" + method1.Name);
+					TraceData(PROT.PTRACE , "<- " + method.ReflectedType.Name + "::" + method.Name);
 				}
  				catch{}
 			}
@@ -218,15 +218,15 @@ namespace ZenbeFen.Tracer
 			{
 				// Frame 1 is the direct caller, so this overload must be called from the traced
 				// method itself.
-				StackFrame frame1 = new StackFrame(1);
+				StackFrame frame = new StackFrame(1);
 
 				m_StackDepth--;
 				if( m_StackDepth < 0 )
 					m_StackDepth = 0 ;
 
-				MethodBase method1 = frame1.GetMethod();
+				MethodBase method = frame.GetMethod();
 
-				string text1 = method1.ReflectedType.Name + "::" + method1.Name;
+				string text1 = method.ReflectedType.Name + "::" + method.Name;
 				// With null, only the method name is sent.
 				if (debugtime != null) 
 				{
@@ -243,8 +243,8 @@ namespace ZenbeFen.Tracer
 		{
 			try
 			{
-				StackFrame frame1 = new StackFrame(1);
-				MethodBase method1 = frame1.GetMethod();
+				StackFrame frame = new StackFrame(1);
+				MethodBase method = frame.GetMethod();
 
 				TraceData(PROT.PERROR , "ERROR: " + exp.Message);
 			}

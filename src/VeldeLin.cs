@@ -404,14 +404,14 @@ namespace ZenbeFen.Tracer
 			// the calling type and method.
 			if( bCheck )
 				return;
-			StackFrame frame1 = new StackFrame(1);
-			MethodBase method1 = frame1.GetMethod();
-			string text1 = _strPrefix +
+			StackFrame frame = new StackFrame(1);
+			MethodBase method = frame.GetMethod();
+			string text = _strPrefix +
 				"Assertion failed in " +
-				method1.ReflectedType.Name +
-				"::" + method1.Name +
+				method.ReflectedType.Name +
+				"::" + method.Name +
 				": " + strMessage;
-			Trace( FSDebugTrace.PROT.PERROR, text1 );
+			Trace( FSDebugTrace.PROT.PERROR, text );
 			// always trace to log file
 			if( _fLogStream!=null )
 				_fLogStream.WriteLine( strMessage );
@@ -429,33 +429,33 @@ namespace ZenbeFen.Tracer
 
 		public void Params(TRACE_MODULE Module, TRACE_LEVEL Level, params object[] objValues)
 		{
-			StackFrame frame1 = new StackFrame(1);
-			MethodBase method1 = frame1.GetMethod();
+			StackFrame frame = new StackFrame(1);
+			MethodBase method = frame.GetMethod();
 			// Frame 1 is the method calling Params. Nothing is traced unless the value count
 			// equals its parameter count.
-			ParameterInfo[] info1 = method1.GetParameters();
-			string text1 = null;
+			ParameterInfo[] parameters = method.GetParameters();
+			string text = null;
 			// Make sure we've got info on all the parameters
-			if (objValues.Length == info1.Length) 
+			if (objValues.Length == parameters.Length) 
 			{
 				try 
 				{
-					text1 = objValues.Length==0 ? "[NoParameters]" : "";
-					for (int num1 = 0; num1 < objValues.Length; num1++) 
+					text = objValues.Length==0 ? "[NoParameters]" : "";
+					for (int i = 0; i < objValues.Length; i++) 
 					{
 						// A null value makes ToString throw, and then nothing is traced.
-						text1 = text1 + "[" + info1[num1].Name + ":" + objValues[num1].ToString() + "] ";
+						text = text + "[" + parameters[i].Name + ":" + objValues[i].ToString() + "] ";
 					}
 				}
 				catch 
 				{
 					// if there's a problem with reading a parameter, trace nothing
-					text1 = null;
+					text = null;
 				}
 			}
-			if (text1 != null) 
+			if (text != null) 
 			{
-				this.Trace( Module, Level, text1 );
+				this.Trace( Module, Level, text );
 			}
 		}
 
