@@ -37,7 +37,7 @@ namespace ZenbeFen.Tracer
 			// first comma.
 			if( m_Name.Length == 0 )
 			{
-				string strAssembly = base.GetType().Assembly.FullName;
+				string strAssembly = GetType().Assembly.FullName;
 				strAssembly        = strAssembly.Substring(0, strAssembly.IndexOf(','));
 
 				TraceName  = strAssembly;
@@ -45,7 +45,7 @@ namespace ZenbeFen.Tracer
 
 			// The viewer object is created only if the window exists when an instance is
 			// constructed. A window opened later is picked up only by a later instance.
-			if( FindWindow(null, "SELBERO Debug Tracer").Equals(new System.IntPtr(0)) == false )
+			if( FindWindow(null, "SELBERO Debug Tracer") != IntPtr.Zero )
 			{
 				try
 				{
@@ -243,9 +243,6 @@ namespace ZenbeFen.Tracer
 		{
 			try
 			{
-				StackFrame frame = new StackFrame(1);
-				MethodBase method = frame.GetMethod();
-
 				TraceData(PROT.PERROR , "ERROR: " + exp.Message);
 			}
 			catch{}

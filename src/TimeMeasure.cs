@@ -9,23 +9,19 @@ namespace ZenbeFen.Tracer
 
 		public TimeMeasure()
 		{
-			m_CreationTime = System.DateTime.Now;
+			m_CreationTime = DateTime.Now;
 		}
 
 		public override String ToString()
 		{
-			string text1;
-			TimeSpan span; 
-			span = DateTime.Now.Subtract(m_CreationTime);
+			TimeSpan span = DateTime.Now.Subtract(m_CreationTime);
 
 			// Fields are unpadded and days are dropped: 1 h 2 min 3 s 45 ms gives "1:2:3:45", and
 			// 25 hours reads as 1.
-			text1 = span.Hours.ToString() + ":" +
+			return span.Hours.ToString() + ":" +
 				span.Minutes.ToString() + ":" +
 				span.Seconds.ToString() + ":" +
 				span.Milliseconds.ToString();
-			
-			return text1;
 		}
 	}
 }

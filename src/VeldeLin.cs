@@ -337,8 +337,7 @@ namespace ZenbeFen.Tracer
 		{
 			if( CheckTraceLevel( Module, Level ) )
 			{
-				string strDebugText;
-				strDebugText = _strPrefix + strText;
+				string strDebugText = _strPrefix + strText;
 
 				// The log gets the text with its line breaks. Only the viewer copy below has them
 				// removed, so it stays on one line.
@@ -368,8 +367,6 @@ namespace ZenbeFen.Tracer
 		/// </summary>
 		public void Exception( TRACE_MODULE Module, System.Exception ex )
 		{
-			StackFrame sfrm = new StackFrame(1);
-			sfrm.GetMethod();
 			// always trace exceptions
 			string str = _strPrefix + "Exception caught ("+ex.Message+")" + ex.StackTrace;
 			Trace( FSDebugTrace.PROT.PERROR, str );
@@ -380,8 +377,6 @@ namespace ZenbeFen.Tracer
 
 		public void Exception( TRACE_MODULE Module, string strAdditionalInfo, System.Exception ex )
 		{
-			StackFrame sfrm = new StackFrame(1);
-			sfrm.GetMethod();
 			// always trace exceptions
 			string str = _strPrefix + strAdditionalInfo;
 			Trace( FSDebugTrace.PROT.PERROR, _strPrefix + strAdditionalInfo );
@@ -455,7 +450,7 @@ namespace ZenbeFen.Tracer
 			}
 			if (text != null) 
 			{
-				this.Trace( Module, Level, text );
+				Trace( Module, Level, text );
 			}
 		}
 

@@ -20,7 +20,7 @@ namespace ZenbeFen.Tracer
 			// constructing.
 			_XmlDoc.LoadXml(xmlDocument);	
 			_NameSpaceMgr = new XmlNamespaceManager(_XmlDoc.NameTable);
-			InitializeXMLNSManager(ref _NameSpaceMgr,this._XmlDoc.DocumentElement);
+			InitializeXMLNSManager(ref _NameSpaceMgr,_XmlDoc.DocumentElement);
 		}
 
         public XmlNode SelectSingleNode(string xmlPath)
