@@ -226,15 +226,15 @@ namespace ZenbeFen.Tracer
 
 				MethodBase method = frame.GetMethod();
 
-				string text1 = method.ReflectedType.Name + "::" + method.Name;
+				string text = method.ReflectedType.Name + "::" + method.Name;
 				// With null, only the method name is sent.
 				if (debugtime != null) 
 				{
-					text1 = text1 + " (" + debugtime.ToString() +")";
+					text = text + " (" + debugtime.ToString() +")";
 				}
 
 				if( m_TracObj  != null )
-					TraceData(PROT.PTRACE , "<- " + text1 );
+					TraceData(PROT.PTRACE , "<- " + text );
 			}
 			catch{}
 		}
