@@ -379,7 +379,7 @@ namespace ZenbeFen.Tracer
 		{
 			// always trace exceptions
 			string str = _strPrefix + strAdditionalInfo;
-			Trace( FSDebugTrace.PROT.PERROR, _strPrefix + strAdditionalInfo );
+			Trace( FSDebugTrace.PROT.PERROR, str );
 			// always trace to log file
 			if( _fLogStream!=null )
 				_fLogStream.WriteLine( str );
